@@ -35,18 +35,18 @@ public class ExtraHotkeysPlugin : BaseUnityPlugin
     /// Parallel per-slot arrays indexed 0–3, filled together in CreateSecondHotbar and read in
     /// UpdateSlot. A null slots[i] marks the whole entry as unbuilt.
     /// </summary>
-    private readonly GameObject[] slots = new GameObject[4];
-    private readonly Image[] icons = new Image[4];
+    private readonly GameObject[] slots = new GameObject[ExtraSlotCount];
+    private readonly Image[] icons = new Image[ExtraSlotCount];
     /// <summary>
     /// Typed as Component because the bar type is matched by its runtime type name and driven only
     /// through reflection in InvokeGuiBar.
     /// </summary>
-    private readonly Component[] durability = new Component[4];
-    private readonly TMP_Text[] amounts = new TMP_Text[4];
-    private readonly TMP_Text[] bindings = new TMP_Text[4];
-    private readonly GameObject[] equipped = new GameObject[4];
-    private readonly GameObject[] queued = new GameObject[4];
-    private readonly GameObject[] selected = new GameObject[4];
+    private readonly Component[] durability = new Component[ExtraSlotCount];
+    private readonly TMP_Text[] amounts = new TMP_Text[ExtraSlotCount];
+    private readonly TMP_Text[] bindings = new TMP_Text[ExtraSlotCount];
+    private readonly GameObject[] equipped = new GameObject[ExtraSlotCount];
+    private readonly GameObject[] queued = new GameObject[ExtraSlotCount];
+    private readonly GameObject[] selected = new GameObject[ExtraSlotCount];
 
     private const int ExtraSlotCount = 4;
     /// <summary>
